@@ -1,0 +1,13 @@
+/*
+ * Groups one row's key chip, action picker and delete button.
+ */
+using System;
+
+class KeyRow {
+  public KeyChip Chip;
+  public ActPick Pick;
+  public Btn Del;
+}
+static class KeyHook2 {
+  public static IntPtr TestTarget;
+}
