@@ -139,6 +139,7 @@ using System.Windows.Forms;
         /// Passing a null path turns the line back into plain text: default cursor, no link, no
         /// hover fill.
         /// </summary>
+        public void Set(string msg, int tone) { Set(msg, tone, null); }
         public void Set(string msg, int tone, string path) {
             Msg = msg; Tone = tone; OpenPath = path;
             Cursor = path != null ? Cursors.Hand : Cursors.Default;

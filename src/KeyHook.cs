@@ -6,6 +6,7 @@
  * when a text field is active. A matched key goes to OnFire and is swallowed.
  */
 using System;
+using QuickCapture;
 using System.Windows.Forms;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;

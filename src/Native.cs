@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
+using System.Text;
 
 static class Native
 {
@@ -12,6 +13,12 @@ static class Native
     public const uint MOD_SHIFT = 4;
     public const uint MOD_WIN = 8;
     public const uint MOD_NOREPEAT = 0x4000;
+
+    public const int WM_HOTKEY = 0x0312;
+    public const int WM_DPICHANGED = 0x02E0;
+    public const int CURSOR_SHOWING = 1;
+    public const int DI_NORMAL = 3;
+    public const int DWMWA_EXTENDED_FRAME_BOUNDS = 9;
 
     /// <summary>
     /// Both return false on failure, for example when another program already holds the same
@@ -47,6 +54,32 @@ static class Native
     /// </summary>
     [DllImport("user32.dll")] public static extern bool GetIconInfo(IntPtr icon, out ICONINFO info);
     [DllImport("gdi32.dll")] public static extern bool DeleteObject(IntPtr o);
+
+    [DllImport("user32.dll")] public static extern short GetAsyncKeyState(int vk);
+    [DllImport("user32.dll")] public static extern uint GetWindowThreadProcessId(IntPtr h, out uint pid);
+    [DllImport("user32.dll", CharSet = CharSet.Unicode)] static extern int GetClassName(IntPtr h, StringBuilder s, int n);
+    [DllImport("user32.dll")] static extern bool SetWindowDisplayAffinity(IntPtr h, uint affinity);
+    public delegate void WinEventProc(IntPtr hook, uint ev, IntPtr h, int obj, int child, uint thread, uint time);
+    [DllImport("user32.dll")] public static extern IntPtr SetWinEventHook(uint min, uint max, IntPtr mod, WinEventProc proc, uint pid, uint tid, uint flags);
+    [DllImport("user32.dll")] public static extern bool UnhookWinEvent(IntPtr hook);
+
+    // 이 프로그램의 창인지
+    public static bool Mine(IntPtr h)
+    {
+        uint pid;
+        GetWindowThreadProcessId(h, out pid);
+        return pid == (uint)System.Diagnostics.Process.GetCurrentProcess().Id;
+    }
+
+    public static string ClassOf(IntPtr h)
+    {
+        var sb = new StringBuilder(256);
+        GetClassName(h, sb, sb.Capacity);
+        return sb.ToString();
+    }
+
+    // 화면 찍기에서 이 창을 빼 달라고 해요 (WDA_EXCLUDEFROMCAPTURE). 된 때만 true.
+    public static bool Exclude(IntPtr h) { return SetWindowDisplayAffinity(h, 0x11); }
 
     public static void DarkFrame(IntPtr h)
     {

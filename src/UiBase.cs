@@ -66,6 +66,7 @@ class UiBase : Control
         RectangleF x = r; x.Inflate(-1.5f, -1.5f);
         T.Stroke(g, x, rad, c, 2) ;
     }
+    protected void Ring(Graphics g, RectangleF r, float rad) { Ring(g, r, rad, T.Gold); }
 
     // 글이 틀 밖으로 넘치는지 검사 때 물어요. 넘치면 알림 글을, 아니면 null 을 돌려줘요.
     public virtual string Overflow() { return null; }
@@ -85,6 +86,7 @@ class Btn : UiBase
     public bool Primary;
     public int PadX = 32;
 
+    public Btn(string text) : this(text, false) { }
     public Btn(string text, bool primary) : base(true)
     {
         Text = text; Primary = primary;

@@ -2,6 +2,7 @@
  * Groups one row's key chip, action picker and delete button.
  */
 using System;
+using QuickCapture;
 
 class KeyRow {
   public KeyChip Chip;
