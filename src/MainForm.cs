@@ -957,10 +957,14 @@ class MainForm : Form
         // the callback returns before the screen is grabbed.
         if (S.ClickDelay == 0) { BeginInvoke((Action)(() => DoCapture(false, true))); return; }
         // Each counted click gets its own one-shot timer that disposes itself on its first tick.
-        // Clicks more than 400 ms apart can therefore leave several shots pending at once.
-        var t = new Timer { Interval = S.ClickDelay * 1000 };
-        t.Tick += (s, e) => { t.Stop(); t.Dispose(); DoCapture(false, true); };
-        t.Start();
+        // Clicks more than 400 ms apart can therefore leave several shots pending at once. The
+        // timer is made on the form's thread, since the hook thread never dispatches its ticks.
+        BeginInvoke((Action)(() =>
+        {
+            var t = new Timer { Interval = S.ClickDelay * 1000 };
+            t.Tick += (s, e) => { t.Stop(); t.Dispose(); DoCapture(false, true); };
+            t.Start();
+        }));
     }
 
     string ClickName() { return S.ClickDelay > 0 ? S.ClickDelay + "초 뒤" : "바로"; }
