@@ -889,7 +889,9 @@ class MainForm : Form
 
                 // A clipboard held by another process throws. The file is already saved by then,
                 // so the copy and the sound are allowed to fail silently.
-                if (S.Clipboard) { try { Clipboard.SetImage(img); } catch { } }
+                // The clipboard gets its own copy, since img is disposed below and a clipboard that
+                // reads its data later (Mono's) would find it gone.
+                if (S.Clipboard) { try { Clipboard.SetImage((Image)img.Clone()); } catch { } }
                 if (S.Sound) { try { System.Media.SystemSounds.Asterisk.Play(); } catch { } }
 
                 shotCount++;

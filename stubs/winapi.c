@@ -142,6 +142,7 @@ BOOL RegisterHotKey(void *hwnd, int id, unsigned mod, unsigned vk) {
             XGrabKey(hk, code, x_mods(mod) | locks[i], DefaultRootWindow(hk), False, GrabModeAsync, GrabModeAsync);
         XSync(hk, False);
         if (x_err) { ungrab(slot); XSync(hk, False); slot->used = 0; ok = 0; }  /* BadAccess: taken */
+        else XSelectInput(hk, (Window)hwnd, StructureNotifyMask);          /* to hear it destroyed */
     } else ok = 0;
     XUnlockDisplay(hk);
     return ok;
@@ -171,6 +172,9 @@ static void *listen_keys(void *arg) {
         while (XPending(hk)) {
             XEvent ev;
             XNextEvent(hk, &ev);
+            if (ev.type == DestroyNotify)        /* as on Windows, a destroyed window's hotkeys go */
+                for (int i = 0; i < 64; i++)
+                    if (hots[i].used && hots[i].hwnd == ev.xdestroywindow.window) { ungrab(&hots[i]); hots[i].used = 0; }
             if (ev.type != KeyPress && ev.type != KeyRelease) continue;
             unsigned st = ev.xkey.state & (ControlMask | ShiftMask | Mod1Mask | Mod4Mask);
             for (int i = 0; i < 64; i++) {
