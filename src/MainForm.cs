@@ -128,7 +128,12 @@ class MainForm : Form
         base.OnHandleCreated(e);
         UpdateK();
         Native.DarkFrame(Handle);
+        // Hotkeys belong to a window handle: the old handle gives them up (below) and a new one
+        // (ShowInTaskbar makes one, as the --tray start sets it) takes them over.
+        if (RecreatingHandle) RegisterKeys();
     }
+
+    protected override void OnHandleDestroyed(EventArgs e) { UnregisterKeys(); base.OnHandleDestroyed(e); }
 
     // --------------------------------------------------------------- show
     void OnFirstShown()
