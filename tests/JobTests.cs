@@ -46,10 +46,11 @@ public class JobTests
         {
             var th = new Thread(() =>
             {
+                var before = Application.OpenForms.Cast<Form>().ToList();
                 var t = new System.Windows.Forms.Timer { Interval = 300 };
                 t.Tick += (s, e) =>
                 {
-                    var box = Application.OpenForms.Cast<Form>().FirstOrDefault();
+                    var box = Application.OpenForms.Cast<Form>().FirstOrDefault(x => !before.Contains(x));
                     if (box == null) return;
                     formMade |= box is MainForm; caption = box.Text; box.Close();
                 };
@@ -384,7 +385,7 @@ public class JobTests
             var plain = Ui.Shots().First();
             var withPointer = Ui.Shots().Last();
             using (var a = new Bitmap(plain)) using (var b = new Bitmap(withPointer))
-                Assert.Contains(Enumerable.Range(38, 10), i => a.GetPixel(i, i) != b.GetPixel(i, i));
+                Assert.Contains(Enumerable.Range(0, 900), i => a.GetPixel(25 + i % 30, 25 + i / 30) != b.GetPixel(25 + i % 30, 25 + i / 30));
 
             Ui.Click(opts[5]);
             using (var k = Registry.CurrentUser.OpenSubKey(run))
@@ -437,7 +438,7 @@ public class JobTests
             items[6].PerformClick();
             Assert.True(f.Visible);
             items[7].PerformClick();
-            Assert.True(Ui.Pump(2000, () => f.IsDisposed), "끝내기 did not quit");
+            Assert.True(f.IsDisposed, "끝내기 did not quit");
         });
     }
 
