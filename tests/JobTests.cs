@@ -283,10 +283,14 @@ public class JobTests
             Assert.Matches(@"^예\) ab_\d{8}_\d{6}_모니터1\.jpg$", Of<Txt>(f, "prefixEx").Text);
             Ui.Click(Of<ToggleRow>(f, "tDate"));
             Assert.False(Ui.S(f).DateFolder);
+            // a shot in a second that already has one gets _2
+            Directory.CreateDirectory(Ui.ShotDir);
+            for (int i = 0; i < 4; i++)
+                File.WriteAllText(Path.Combine(Ui.ShotDir, "ab_" + DateTime.Now.AddSeconds(i).ToString("yyyyMMdd_HHmmss") + "_모니터1.jpg"), "");
             Ui.Click(Of<ActionTile>(f, "aNow"));
-            string p = Assert.Single(Ui.Shots());
+            string p = Ui.Shots().Single(x => new FileInfo(x).Length > 0);
             Assert.Equal(Ui.ShotDir, Path.GetDirectoryName(p));
-            Assert.Matches(@"^ab_\d{8}_\d{6}_모니터1\.jpg$", Path.GetFileName(p));
+            Assert.Matches(@"^ab_\d{8}_\d{6}_모니터1_2\.jpg$", Path.GetFileName(p));
             var back = Settings.Load();
             Assert.True(back.Format == "jpg" && back.NamePrefix == "ab" && !back.DateFolder);
         });
