@@ -425,7 +425,7 @@ BOOL DrawIconEx(void *hdc, int x, int y, void *icon, int w, int h, unsigned step
     if (!im || !create || !draw || !dispose) { if (im) XFree(im); return 0; }
     int n = im->width * im->height, ok = 0;
     uint32_t *px = malloc(n * 4 + 4);
-    for (int i = 0; i < n; i++) px[i] = (uint32_t)im->pixels[i];  /* unsigned long → 32-bit ARGB */
+    for (int i = 0; px && i < n; i++) px[i] = (uint32_t)im->pixels[i];  /* unsigned long → 32-bit ARGB */
     void *bmp = NULL;
     /* XFixes pixels are premultiplied: PixelFormat32bppPARGB */
     if (px && create(im->width, im->height, im->width * 4, 0x000E200B, px, &bmp) == 0) {
