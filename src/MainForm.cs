@@ -1103,11 +1103,11 @@ class MainForm : Form
     public void StartHidden()
     {
         startHidden = true;
-        // The form starts minimized and off the taskbar so nothing flashes. After Load, it is
-        // hidden and its normal state is restored, so a later Show opens a regular window.
+        // The form starts minimized and off the taskbar so nothing flashes. After it is first shown,
+        // it is hidden and its normal state is restored, so a later Show opens a regular window.
         WindowState = FormWindowState.Minimized;
         ShowInTaskbar = false;
-        Load += (s, e) => BeginInvoke((Action)(() => { Hide(); WindowState = FormWindowState.Normal; ShowInTaskbar = true; }));
+        Shown += (s, e) => BeginInvoke((Action)(() => { ShowInTaskbar = true; Hide(); WindowState = FormWindowState.Normal; }));
     }
 
     // ------------------------------------------------------------ icon

@@ -72,9 +72,14 @@ public class JobTests
         Ui.Run("", f =>
         {
             Assert.False(f.Visible);
+            Assert.Equal("", Ui.X("search --maxdepth 1 --onlyvisible --name ."));   // no window is mapped on the display either
             Assert.True(Of<NotifyIcon>(f, "tray").Visible);
             Ui.X("key ctrl+r");
             Assert.True(Ui.Pump(5000, () => Ui.Shots().Length == 1));
+            Of<NotifyIcon>(f, "tray").ContextMenuStrip.Items[6].PerformClick();   // 빠른캡처 창 열기
+            Ui.Pump(1000);
+            Assert.True(f.Visible && f.WindowState == FormWindowState.Normal);
+            Assert.NotEqual("", Ui.X("search --maxdepth 1 --onlyvisible --name ."));
         }, tray: true);
     }
 

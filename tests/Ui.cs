@@ -88,10 +88,10 @@ static class Ui
             : new string[0];
     }
 
-    // Runs an X client command (xdotool) on the test's display.
-    public static void X(string args)
+    // Runs an X client command (xdotool) on the test's display; returns what it printed.
+    public static string X(string args)
     {
-        using (var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("xdotool", args) { UseShellExecute = false }))
-            p.WaitForExit(10000);
+        using (var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("xdotool", args) { UseShellExecute = false, RedirectStandardOutput = true }))
+        { string o = p.StandardOutput.ReadToEnd(); p.WaitForExit(10000); return o; }
     }
 }
