@@ -1020,7 +1020,10 @@ class MainForm : Form
     void AddThumb(string path, Image th, bool first)
     {
         var tt = new ThumbTile { Img = th, FilePath = path, AccessibleName = Path.GetFileName(path) };
-        new ToolTip().SetToolTip(tt, Path.GetFileName(path));
+        var tip = new ToolTip();
+        tip.SetToolTip(tt, Path.GetFileName(path));
+        // The tooltip has its own native window, so it is disposed with its tile.
+        tt.Disposed += (s, e) => tip.Dispose();
         if (first) thumbs.Insert(0, tt); else thumbs.Add(tt);
         cRecent.Controls.Add(tt);
     }

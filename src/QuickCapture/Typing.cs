@@ -19,8 +19,8 @@ static class Typing {
   static volatile bool uiaTyping;      // UIA said the focused element accepts typed text
   static IntPtr uiaFocus;              // ...and this was the control it was looking at
   /// <summary>
-  /// This is the TickCount at which the reading was taken; the focus hook sets it to 0 so Why
-  /// normally treats the old reading as stale.
+  /// This is the TickCount at which the reading was taken; the focus hook sets it 1.5 seconds back
+  /// so Why treats the old reading as stale.
   /// </summary>
   static int uiaTick;
   static readonly object sync = new object();
@@ -73,7 +73,7 @@ static class Typing {
     if (on && th == null) { th = new Thread(Loop) { IsBackground = true, Name = "글쓰기 살핌" }; th.SetApartmentState(ApartmentState.MTA); th.Start(); }
     // 포커스가 바뀔 때마다 앞서 읽은 것을 버리고 곧바로 다시 읽게 함
     if (on && focusHook == IntPtr.Zero) {
-      focusProc = (h, ev, hwnd, obj, child, thr, time) => { lock (sync) uiaTick = 0; kicked = true; kick.Set(); };
+      focusProc = (h, ev, hwnd, obj, child, thr, time) => { lock (sync) uiaTick = Environment.TickCount - 1500; kicked = true; kick.Set(); };
       focusHook = Native.SetWinEventHook(0x8005, 0x8005, IntPtr.Zero, focusProc, 0, 0, 2);
     } else if (!on && focusHook != IntPtr.Zero) { Native.UnhookWinEvent(focusHook); focusHook = IntPtr.Zero; }
   }
