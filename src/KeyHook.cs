@@ -11,7 +11,7 @@ using System.Windows.Forms;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 
-static class KeyHook {
+static partial class KeyHook {
   public static volatile bool Listening;
   static volatile Dictionary<int, string> map = new Dictionary<int, string>();
   static volatile HashSet<int> gated = new HashSet<int>();

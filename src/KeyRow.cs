@@ -9,6 +9,6 @@ class KeyRow {
   public ActPick Pick;
   public Btn Del;
 }
-static class KeyHook2 {
+static partial class KeyHook {
   public static IntPtr TestTarget;
 }
