@@ -55,18 +55,18 @@ static partial class KeyHook {
     // modifier chord kills plain letters
     if (Down(0x11) || Down(0x12) || Down(0x5B) || Down(0x5C)) return false;
     // With Shift held, vk 0x41 becomes 0x10041, so Shift+A and A are separate map entries.
-    int base_ = (int)k.vk | (Down(0x10) ? 0x10000 : 0);
+    int mapKey = (int)k.vk | (Down(0x10) ? 0x10000 : 0);
     string p;
-    if (!map.TryGetValue(base_, out p)) return false;
+    if (!map.TryGetValue(mapKey, out p)) return false;
     // while the own sheet is listening, mapped keys stay plain letters
-    IntPtr fg0 = Native.GetForegroundWindow();
-    if (Listening && Native.Mine(fg0)) return false;
-    if (gated.Contains(base_)) {
+    IntPtr fg = Native.GetForegroundWindow();
+    if (Listening && Native.Mine(fg)) return false;
+    if (gated.Contains(mapKey)) {
       if (!KeyHook.LetterOn) return false;
       // live text box -> pass through
       if (TypingPass) {
-        string why = Typing.Why(fg0);
-        if (why != null) { var hp = OnPass; if (hp != null) hp(base_, why); return false; }
+        string why = Typing.Why(fg);
+        if (why != null) { var hp = OnPass; if (hp != null) hp(mapKey, why); return false; }
       }
     }
     // Added before firing so this key's auto-repeats and key-up are swallowed too.
