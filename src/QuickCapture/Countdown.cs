@@ -26,7 +26,7 @@ class Countdown : FloatForm {
       else Invalidate();
     };
   }
-  public int Left2 { get { return left; } }
+  public int SecondsLeft { get { return left; } }
   public void Cancel() { t.Stop(); Close(); }
   /// <summary>
   /// The timer starts in OnShown rather than the constructor, so the first second counts from when

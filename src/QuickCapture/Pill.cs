@@ -36,7 +36,7 @@ class Pill : FloatForm {
   }
 
   public bool Wanted { get { return wanted; } }
-  public string Shown2 { get { return flash ?? main; } }
+  public string ShownText { get { return flash ?? main; } }
   public bool Flashing { get { return flash != null; } }
 
   // want가 참이고 글이 있을 때만 늘 보인다. 그 밖에는 흘림으로만.
