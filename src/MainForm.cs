@@ -177,10 +177,9 @@ class MainForm : Form
         Controls.Add(pageCap); Controls.Add(pageSet); Controls.Add(head);
         foreach (var pg in new[] { pageCap, pageSet })
         {
-            var p = pg;
-            p.ClientSizeChanged += (s, e) => DoLayout();
+            pg.ClientSizeChanged += (s, e) => DoLayout();
             // Clicking empty page space ends key listening on any chip.
-            p.MouseDown += (s, e) => StopKeyListening();
+            pg.MouseDown += (s, e) => StopKeyListening();
         }
 
         // ------------------------------------------------- capture tab
@@ -268,7 +267,7 @@ class MainForm : Form
             return y + rows * th + (rows - 1) * sp;
         };
 
-        foreach (Card c in new[] { cTarget, cSave, cRecent }) { pageCap.Controls.Add(c); var cc = c; cc.MouseDown += (s, e) => StopKeyListening(); }
+        foreach (Card c in new[] { cTarget, cSave, cRecent }) { pageCap.Controls.Add(c); c.MouseDown += (s, e) => StopKeyListening(); }
 
         // ------------------------------------------------- settings tab
         cFile = new Card("파일", "찍은 그림을 어떤 모양으로 저장할지 정해요.");
@@ -396,7 +395,7 @@ class MainForm : Form
             return y - T.P(8);
         };
 
-        foreach (Card c in new[] { cFile, cTime, cKeys, cOpts }) { pageSet.Controls.Add(c); var cc = c; cc.MouseDown += (s, e) => StopKeyListening(); }
+        foreach (Card c in new[] { cFile, cTime, cKeys, cOpts }) { pageSet.Controls.Add(c); c.MouseDown += (s, e) => StopKeyListening(); }
     }
 
     // A label on the left of its control, or above it when the control
