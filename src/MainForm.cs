@@ -1135,8 +1135,7 @@ class MainForm : Form
         try
         {
             uint mod, key;
-            // 6 is MOD_CONTROL (2) plus MOD_SHIFT (4) in RegisterHotKey terms.
-            Check(Hotkey.Parse("Ctrl+Shift+R", out mod, out key) && mod == 6 && key == 'R', "단축키 읽기 Ctrl+Shift+R");
+            Check(Hotkey.Parse("Ctrl+Shift+R", out mod, out key) && mod == (Native.MOD_CTRL | Native.MOD_SHIFT) && key == 'R', "단축키 읽기 Ctrl+Shift+R");
             Check(Hotkey.FromKeys(Keys.Control | Keys.Alt | Keys.C) == "Ctrl+Alt+C", "단축키 글자 만들기 Ctrl+Alt+C");
             Check(!Hotkey.Parse("Ctrl+", out mod, out key) && !Hotkey.Parse("", out mod, out key), "잘못된 단축키 거르기");
             Check(!Hotkey.Safe(Keys.R) && Hotkey.Safe(Keys.R | Keys.Control) && Hotkey.Safe(Keys.F9), "글자 하나 단축키 막기");
