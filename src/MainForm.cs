@@ -534,7 +534,7 @@ class MainForm : Form
                      + (S.DateFolder ? "날짜별 폴더" : "폴더 하나에") + " · "
                      + "이름 앞말 「" + (S.NamePrefix == "" ? "없음" : S.NamePrefix) + "」"
                      + " — 설정 탭에서 바꿀 수 있어요";
-        prefixEx.Text = "예) " + SampleName("모니터1") + (S.Format == "jpg" ? ".jpg" : ".png");
+        prefixEx.Text = "예) " + ShotName("모니터1") + (S.Format == "jpg" ? ".jpg" : ".png");
         // A message from Say stays visible until something sets statusReady again.
         if (statusReady) SetReady();
         if (!keysHintSticky) ShowKeysHint(KeysNote(), false);
@@ -561,7 +561,7 @@ class MainForm : Form
     void Saved() { S.Save(); RefreshAll(); }
 
     // The file name of a shot: the prefix, a time stamp and a tag.
-    string SampleName(string tag)
+    string ShotName(string tag)
     {
         // The name has the form prefix_yyyyMMdd_HHmmss_tag, and the underscore after the prefix is
         // dropped when the prefix is empty. It has one-second resolution, which is why DoCapture
@@ -876,7 +876,7 @@ class MainForm : Form
                     : S.Folder;
                 Directory.CreateDirectory(folder);
                 string ext = S.Format == "jpg" ? ".jpg" : ".png";
-                string name = SampleName(tag), path = Path.Combine(folder, name + ext);
+                string name = ShotName(tag), path = Path.Combine(folder, name + ext);
                 // Two shots in the same second share a name, so a suffix is counted up: name, then
                 // name_2, then name_3 and so on, until the path is free.
                 for (int n = 2; File.Exists(path); n++)
