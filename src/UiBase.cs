@@ -474,10 +474,10 @@ class ActionTile : UiBase
         T.Fill(g, r, T.P(12), fill);
         if (!hot) T.Stroke(g, r, T.P(12), T.Line, 1);
 
-        int pad = T.P(16), iw = T.P(24), left = pad + iw + T.P(10), tileH = T.LineH(T.H);
+        int pad = T.P(16), iw = T.P(24), left = pad + iw + T.P(10), titleH = T.LineH(T.H);
         T.Icon(g, IconKind, new RectangleF(pad, pad, iw, iw), ic);
         // The title is centred vertically on the icon.
-        T.Draw(g, Title, T.H, ic, new Rectangle(left, pad + (iw - tileH) / 2, Width - left - pad, tileH), TextFormatFlags.EndEllipsis | TextFormatFlags.SingleLine);
+        T.Draw(g, Title, T.H, ic, new Rectangle(left, pad + (iw - titleH) / 2, Width - left - pad, titleH), TextFormatFlags.EndEllipsis | TextFormatFlags.SingleLine);
         int dy = pad + iw + T.P(10);
         T.Draw(g, Desc, T.Small, ch, new Rectangle(pad, dy, Width - pad * 2, T.LineH(T.Small)), TextFormatFlags.EndEllipsis | TextFormatFlags.SingleLine);
 
