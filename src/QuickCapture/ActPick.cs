@@ -28,13 +28,12 @@ class ActPick : UiBase {
     if (Options == null) return;
     ContextMenuStrip menu = Menus.Make();
     foreach (string o in Options()) {
-      string act = o;
       ToolStripMenuItem it = Menus.Item(Binds.Name(o), (s, ev) => {
         // Choosing the action that is already selected does nothing, so Changed fires only on a
         // real change.
-        if (act == Act) return;
-        Act = act; Invalidate();
-        if (Changed != null) Changed(act);
+        if (o == Act) return;
+        Act = o; Invalidate();
+        if (Changed != null) Changed(o);
       });
       it.Checked = o == Act;
       menu.Items.Add(it);
