@@ -6,7 +6,7 @@ namespace QuickCapture;
 
 internal class Settings
 {
-    private static readonly string File_ = Path.Combine(AppContext.BaseDirectory, "settings.json");
+    private static readonly string FilePath = Path.Combine(AppContext.BaseDirectory, "settings.json");
 
     /// <summary>
     /// False on first run, so autostart is switched on once; after that the user's menu choice is
@@ -23,14 +23,14 @@ internal class Settings
     {
         // A missing, unreadable or malformed file yields defaults, so a first run and a corrupt
         // file behave alike.
-        try { return JsonSerializer.Deserialize<Settings>(File.ReadAllText(File_)) ?? new(); }
+        try { return JsonSerializer.Deserialize<Settings>(File.ReadAllText(FilePath)) ?? new(); }
         catch { return new(); }
     }
 
     public void Save()
     {
         // Save failures are ignored; the next successful save writes the whole object again.
-        try { File.WriteAllText(File_, JsonSerializer.Serialize(this)); }
+        try { File.WriteAllText(FilePath, JsonSerializer.Serialize(this)); }
         catch { }
     }
 }
