@@ -7,7 +7,7 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using Microsoft.Win32;
 using Size = System.Drawing.Size;
-using WinFormsNi = System.Windows.Forms.NotifyIcon;
+using NotifyIcon = System.Windows.Forms.NotifyIcon;
 
 namespace QuickCapture;
 
@@ -16,7 +16,7 @@ public partial class FloatWindow : Window
     public static FloatWindow? Instance { get; private set; }
     private readonly Settings cfg;
     private readonly System.Windows.Controls.ContextMenu menu;
-    private WinFormsNi? tray;
+    private NotifyIcon? tray;
     private bool capturing;
 
     public FloatWindow()
@@ -75,7 +75,7 @@ public partial class FloatWindow : Window
     private void BuildTray()
     {
         using var s = Application.GetResourceStream(new Uri("pack://application:,,,/app.ico"))!.Stream;
-        tray = new WinFormsNi
+        tray = new NotifyIcon
         {
             Icon = new System.Drawing.Icon(s, System.Windows.Forms.SystemInformation.SmallIconSize),
             Text = "QuickCapture — 클릭: 캡처",
@@ -129,14 +129,14 @@ public partial class FloatWindow : Window
         capturing = true;
         try
         {
-            var cache = Application.Current.Windows.OfType<PreviewWindow>().ToList();
+            var previews = Application.Current.Windows.OfType<PreviewWindow>().ToList();
             // Previews are closed so they do not show up in the grab.
-            foreach (var w in cache) w.Close();
+            foreach (var w in previews) w.Close();
             var (vx, vy, vw, vh) = Native.VirtualScreen();
             Hide();
             // The wait is longer when previews were closed, since more of the screen must redraw
             // before the grab.
-            System.Threading.Thread.Sleep(cache.Count > 0 ? 160 : 80);  // 숨김·미리보기 닫힘 모두 포함해 데스크톱 다시 그리기 대기
+            System.Threading.Thread.Sleep(previews.Count > 0 ? 160 : 80);  // 숨김·미리보기 닫힘 모두 포함해 데스크톱 다시 그리기 대기
             var shot = Native.Grab(vx, vy, vw, vh);
             var wins = Native.VisibleWindows();
             var ov = new OverlayWindow(shot, vx, vy, vw, vh, wins);
