@@ -18,26 +18,26 @@ internal static class Native
     private struct RECT { public int L, T, R, B; }
 
     private delegate bool EnumProc(IntPtr h, IntPtr l);
-    [DllImport("user32", EntryPoint = "EnumWindows")] private static extern bool EnumWindows(EnumProc p, IntPtr l);
-    [DllImport("user32", EntryPoint = "IsWindowVisible")] private static extern bool IsWindowVisible(IntPtr h);
-    [DllImport("user32", EntryPoint = "IsIconic")] private static extern bool IsIconic(IntPtr h);
-    [DllImport("user32", EntryPoint = "GetWindowTextLength")] private static extern int GetWindowTextLength(IntPtr h);
-    [DllImport("user32", EntryPoint = "GetClassName", CharSet = CharSet.Unicode)]
+    [DllImport("user32")] private static extern bool EnumWindows(EnumProc p, IntPtr l);
+    [DllImport("user32")] private static extern bool IsWindowVisible(IntPtr h);
+    [DllImport("user32")] private static extern bool IsIconic(IntPtr h);
+    [DllImport("user32")] private static extern int GetWindowTextLength(IntPtr h);
+    [DllImport("user32", CharSet = CharSet.Unicode)]
     private static extern int GetClassName(IntPtr h, System.Text.StringBuilder s, int n);
-    [DllImport("user32", EntryPoint = "GetSystemMetrics")] private static extern int GetSystemMetrics(int i);
-    [DllImport("user32", EntryPoint = "SetWindowPos")]
+    [DllImport("user32")] private static extern int GetSystemMetrics(int i);
+    [DllImport("user32")]
     private static extern bool SetWindowPos(IntPtr h, IntPtr after, int x, int y, int cx, int cy, uint flags);
-    [DllImport("user32", EntryPoint = "GetAsyncKeyState")] private static extern short GetAsyncKeyState(int vk);
-    [DllImport("user32", EntryPoint = "SetForegroundWindow")] private static extern bool SetForegroundWindow(IntPtr h);
-    [DllImport("dwmapi", EntryPoint = "DwmGetWindowAttribute")]
+    [DllImport("user32")] private static extern short GetAsyncKeyState(int vk);
+    [DllImport("user32")] private static extern bool SetForegroundWindow(IntPtr h);
+    [DllImport("dwmapi")]
     private static extern int DwmGetWindowAttribute(IntPtr h, int a, out RECT r, int s);
-    [DllImport("dwmapi", EntryPoint = "DwmGetWindowAttribute")]
+    [DllImport("dwmapi")]
     private static extern int DwmGetWindowAttribute(IntPtr h, int a, out int v, int s);
-    [DllImport("dwmapi", EntryPoint = "DwmSetWindowAttribute")]
+    [DllImport("dwmapi")]
     private static extern int DwmSetWindowAttribute(IntPtr h, int a, ref int v, int s);
-    [DllImport("user32", EntryPoint = "RegisterHotKey")]
+    [DllImport("user32")]
     public static extern bool RegisterHotKey(IntPtr h, int id, uint mod, uint vk);
-    [DllImport("user32", EntryPoint = "UnregisterHotKey")]
+    [DllImport("user32")]
     public static extern bool UnregisterHotKey(IntPtr h, int id);
 
     /// <summary>
