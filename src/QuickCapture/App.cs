@@ -1,8 +1,3 @@
-using System.CodeDom.Compiler;
-using System.Text.Json;
-using Microsoft.Win32;
-using Size = System.Drawing.Size;
-
 namespace QuickCapture;
 
 public partial class App : System.Windows.Application

@@ -6,7 +6,6 @@ using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Media;
 using Microsoft.Win32;
-using Size = System.Drawing.Size;
 using NotifyIcon = System.Windows.Forms.NotifyIcon;
 
 namespace QuickCapture;
