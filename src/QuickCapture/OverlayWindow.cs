@@ -44,8 +44,7 @@ class OverlayWindow : Window
         tag.Child = tagText; cv.Children.Add(tag);
         // The canvas is sized in screenshot pixels and stretched to the window, so canvas
         // coordinates map straight onto shot pixels whatever the DPI.
-        var v = new Viewbox { Stretch = Stretch.Fill, Child = cv };
-        Content = v;
+        Content = new Viewbox { Stretch = Stretch.Fill, Child = cv };
 
         // Win+Shift+S fires hotkey→window-creation same tick we call Activate: Windows
         // itself restores the previous foreground window (Chrome) right after. Forcing
