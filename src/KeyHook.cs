@@ -24,7 +24,7 @@ static partial class KeyHook {
   static readonly HashSet<uint> held = new HashSet<uint>();
   static readonly LLHook hook = new LLHook(13, Handle);
   [StructLayout(LayoutKind.Sequential)]
-  struct KBD { public uint vk, scan, flags, time; public IntPtr extra; }
+  struct KBDLLHOOKSTRUCT { public uint vk, scan, flags, time; public IntPtr extra; }
   public static System.Action<string> OnFire, OnListenKey;
   public static System.Action<int,string> OnPass; // gate vk, reason
   public static bool On { get { return hook.On; } }
@@ -34,7 +34,7 @@ static partial class KeyHook {
   static bool Down(int vk) { return (Native.GetAsyncKeyState(vk) & 0x8000) != 0; }
 
   static bool Handle(IntPtr w, IntPtr l) {
-    KBD k = (KBD)Marshal.PtrToStructure(l, typeof(KBD));
+    KBDLLHOOKSTRUCT k = (KBDLLHOOKSTRUCT)Marshal.PtrToStructure(l, typeof(KBDLLHOOKSTRUCT));
     int m = w.ToInt32();
     // 0x100 and 0x104 are key-down and system key-down, 0x101 and 0x105 the matching key-ups.
     bool dn = m == 0x100 || m == 0x104, up = m == 0x101 || m == 0x105;

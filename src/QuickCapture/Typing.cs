@@ -26,18 +26,18 @@ static class Typing {
   static readonly object sync = new object();
 
   [StructLayout(LayoutKind.Sequential)]
-  struct GTI {
+  struct GUITHREADINFO {
     public int cbSize, flags;
     public IntPtr hwndActive, hwndFocus, hwndCapture, hwndMenuOwner, hwndMoveSize, hwndCaret;
     public Native.RECT rc;
   }
-  [DllImport("user32.dll")] static extern bool GetGUIThreadInfo(uint tid, ref GTI gi);
+  [DllImport("user32.dll")] static extern bool GetGUIThreadInfo(uint tid, ref GUITHREADINFO gi);
 
   // The window that actually owns the focus.
   static IntPtr FocusOf(IntPtr fg, out bool caret) {
     uint pid;
     uint tid = Native.GetWindowThreadProcessId(fg, out pid);
-    var gi = new GTI { cbSize = Marshal.SizeOf<GTI>() };
+    var gi = new GUITHREADINFO { cbSize = Marshal.SizeOf<GUITHREADINFO>() };
     // If GetGUIThreadInfo fails, the foreground window itself is used with no caret.
     if (!GetGUIThreadInfo(tid, ref gi)) { caret = false; return fg; }
     caret = gi.hwndCaret != IntPtr.Zero;
